@@ -10,6 +10,8 @@ using Il2CppSLZ.Marrow.PuppetMasta;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(NpcPhysics.MainMod), "NPC Physics Overhaul", "1.1.0", null)]
+
 namespace NpcPhysics;
 /// <summary>
 /// Punctuation and case are stripped before matching, so "mixamorig:Spine_1" and "Bip01 Spine1"
@@ -171,9 +173,9 @@ internal static class MappingPatch
 internal static class RecoveryPatch
 {
     /// <summary>
-    /// Only the Getup state can be blocked; any other state, or an exception, lets the original
+    /// Only the GetUp state can be blocked; any other state, or an exception, lets the original
     /// switch run.
     /// </summary>
     static bool Prefix(BehaviourBaseNav __instance, BehaviourBaseNav.LocoState __0)
-    { try { return __0 != BehaviourBaseNav.LocoState.Getup || NpcRegistry.AllowGetUp(__instance); } catch (Exception e) { NpcRegistry.ReportHookError(e); return true; } }
+    { try { return __0 != BehaviourBaseNav.LocoState.GetUp || NpcRegistry.AllowGetUp(__instance); } catch (Exception e) { NpcRegistry.ReportHookError(e); return true; } }
 }

@@ -86,7 +86,7 @@ internal sealed class ReactionModel
         // the hold.
         Shock = Math.Max(0, Shock - recoveryElapsed / Safe(recoverySeconds, 1.6f, 0.4f, 5f));
         upright = Safe(upright, 0, -1, 1);
-        Phase = !grounded || upright < 0.5f ? ReactionPhase.Fallen : Shock > 0.12f ? ReactionPhase.Reeling : Shock > 0 ? ReactionPhase.Balancing : ReactionPhase.Calm;
+        Phase = !grounded || upright < 0.5f ? ReactionPhase.Bracing : Shock > 0.12f ? ReactionPhase.Staggering : Shock > 0 ? ReactionPhase.Recovering : ReactionPhase.Calm;
         // Help standing grows with uprightness above 0.5 and shrinks with shock; upright 1 and
         // shock 0.5 give 0.675.
         Assistance = grounded && upright > 0.5f && Shock > 0
