@@ -7,7 +7,7 @@ using MelonLoader;
 using UnityEngine;
 
 Loader.Load(typeof(NpcPhysics.MainMod).Assembly);
-Page.Root = new Page("Root", Color.white);
+Page.Root = new Page("Root");
 var floor = new GameObject("Floor").AddComponent<Collider>();
 floor.center = new Vector3(0, -0.5f, 0); floor.size = new Vector3(40, 1, 40);
 var npc = NpcSpawner.Spawn(Vector3.zero);

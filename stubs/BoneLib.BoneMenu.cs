@@ -8,9 +8,8 @@ namespace BoneLib.BoneMenu;
 
 public abstract class Element
 {
-    protected Element(string name, Color color) { ElementName = name; ElementColor = color; }
+    protected Element(string name) => ElementName = name;
     public string ElementName { get; }
-    public Color ElementColor { get; }
 }
 
 /// <summary>
@@ -19,7 +18,7 @@ public abstract class Element
 public sealed class ValueElement<T> : Element
 {
     readonly Action<T> callback;
-    public ValueElement(string name, Color color, T value, Action<T> callback) : base(name, color) { Value = value; this.callback = callback; }
+    public ValueElement(string name, T value, Action<T> callback) : base(name) { Value = value; this.callback = callback; }
     public T Value { get; set; }
     public void Choose(T value) { Value = value; callback?.Invoke(value); }
 }
@@ -27,13 +26,13 @@ public sealed class ValueElement<T> : Element
 public sealed class FunctionElement : Element
 {
     readonly Action callback;
-    public FunctionElement(string name, Color color, Action callback) : base(name, color) => this.callback = callback;
+    public FunctionElement(string name, Action callback) : base(name) => this.callback = callback;
     public void Choose() => callback?.Invoke();
 }
 
 public sealed class Page : Element
 {
-    public Page(string name, Color color) : base(name, color) { }
+    public Page(string name) : base(name) { }
     /// <summary>
     /// Null until the game has built its menu; the host then creates it.
     /// </summary>
@@ -41,11 +40,11 @@ public sealed class Page : Element
     public List<Element> Elements { get; } = new();
     public T Find<T>(string name) where T : Element => Elements.OfType<T>().FirstOrDefault(e => e.ElementName == name);
     T Add<T>(T element) where T : Element { Elements.Add(element); return element; }
-    public Page CreatePage(string name, Color color) => Add(new Page(name, color));
-    public ValueElement<bool> CreateBool(string name, Color color, bool value, Action<bool> callback) => Add(new ValueElement<bool>(name, color, value, callback));
+    public Page CreatePage(string name, Color color) => Add(new Page(name));
+    public ValueElement<bool> CreateBool(string name, Color color, bool value, Action<bool> callback) => Add(new ValueElement<bool>(name, value, callback));
     public ValueElement<float> CreateFloat(string name, Color color, float value, float increment, float min, float max, Action<float> callback)
-        => Add(new ValueElement<float>(name, color, value, callback));
+        => Add(new ValueElement<float>(name, value, callback));
     public ValueElement<int> CreateInt(string name, Color color, int value, int increment, int min, int max, Action<int> callback)
-        => Add(new ValueElement<int>(name, color, value, callback));
-    public FunctionElement CreateFunction(string name, Color color, Action callback) => Add(new FunctionElement(name, color, callback));
+        => Add(new ValueElement<int>(name, value, callback));
+    public FunctionElement CreateFunction(string name, Color color, Action callback) => Add(new FunctionElement(name, callback));
 }

@@ -19,10 +19,7 @@ public static class Player
     public static GameObject GetObjectInHand(Hand hand) => hand != null ? hand.heldObject : null;
 }
 
-public struct LevelInfo
-{
-    public string title;
-}
+public struct LevelInfo { }
 
 /// <summary>
 /// The game raises these through the host's Raise calls.

@@ -24,8 +24,6 @@ public struct Vector3 : IEquatable<Vector3>
     }
     public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
     public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
-    public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-    public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
     public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
@@ -37,13 +35,12 @@ public struct Vector3 : IEquatable<Vector3>
     public bool Equals(Vector3 other) => this == other;
     public override bool Equals(object other) => other is Vector3 v && this == v;
     public override int GetHashCode() => HashCode.Combine(x, y, z);
-    public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
 }
 
 public struct Color
 {
-    public float r, g, b, a;
-    public Color(float r, float g, float b, float a = 1) { this.r = r; this.g = g; this.b = b; this.a = a; }
+    public float r, g, b;
+    public Color(float r, float g, float b) { this.r = r; this.g = g; this.b = b; }
     public static Color white => new(1, 1, 1);
     public static Color cyan => new(0, 1, 1);
 }
