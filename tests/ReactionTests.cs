@@ -4,7 +4,6 @@ using System.Linq;
 using BoneLib;
 using BoneLib.BoneMenu;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using Il2CppSLZ.Marrow.Combat;
 using Il2CppSLZ.Marrow.PuppetMasta;
 using MelonLoader;
 using UnityEngine;
@@ -19,7 +18,7 @@ public class SettingsPageTests : World
     {
         Load();
         Step(0.1f);
-        Page.Root = new Page("Root");
+        Menu();
         Step(0.1f);
         Assert.Single(Page.Root.Elements);
         ModPage.Find<ValueElement<float>>("Balance strength (%)").Choose(40);
@@ -27,24 +26,12 @@ public class SettingsPageTests : World
 
         Loader.Quit();
         Load();
-        Page.Root = new Page("Root");
-        Step();
+        Menu();
         Assert.Equal(40, ModPage.Find<ValueElement<float>>("Balance strength (%)").Value, 3);
     }
 }
 
-/// <summary>
-/// A scene with the mod's menu; Status chooses "Show status" and returns what it notified and logged.
-/// </summary>
-public abstract class MenuWorld : World
-{
-    protected static void Menu() { Page.Root = new Page("Root"); Step(); }
-    protected string Status() { ModPage.Find<FunctionElement>("Show status").Choose(); return LastNotification + Log; }
-    protected static void Hit(PuppetMaster pm, int muscle, float damage, Vector3 direction = default)
-        => Nav(pm).health.TakeDamage(muscle, new Attack { damage = damage, direction = direction });
-}
-
-public class TrackingTests : MenuWorld
+public class TrackingTests : World
 {
     [Fact]
     public void ScanTracksNearReadyRigsUpToTheMaximumAndDropsThemOnDisableAndLevelLoad()
@@ -70,7 +57,7 @@ public class TrackingTests : MenuWorld
     }
 }
 
-public class HitReactionTests : MenuWorld
+public class HitReactionTests : World
 {
     [Fact]
     public void DamageIsAcceptedWithRecoilAndASevereHitKnocksDown()
@@ -90,14 +77,13 @@ public class HitReactionTests : MenuWorld
     }
 }
 
-public class MotorResponseTests : MenuWorld
+public class MotorResponseTests : World
 {
     [Fact]
     public void AfterAHitArmDrivesStayWithinTheCapsAndOnceCalmTheGamesDriveIsBack()
     {
-        var pm = Scene();
-        Menu();
-        ModPage.Find<ValueElement<bool>>("Active ragdoll assist").Choose(false);
+        var pm = Ready();
+        Set("Active ragdoll assist", false);
         Step(0.1f);
         var arm = Joint(pm, LeftArm);
         Assert.Equal(100, arm.slerpDrive.positionSpring);
@@ -116,13 +102,12 @@ public class MotorResponseTests : MenuWorld
     }
 }
 
-public class StumblingTests : MenuWorld
+public class StumblingTests : World
 {
     [Fact]
     public void SteadySideContactIsAPushAndAHardFootContactTrips()
     {
-        var pm = Scene();
-        Menu();
+        var pm = Ready();
         Step(0.1f);
         var crate = new GameObject("Crate");
         crate.AddComponent<Rigidbody>().mass = 20;

@@ -4,6 +4,7 @@ using System.Linq;
 using BoneLib;
 using BoneLib.BoneMenu;
 using BoneLib.Notifications;
+using Il2CppSLZ.Marrow.Combat;
 using Il2CppSLZ.Marrow.PuppetMasta;
 using MelonLoader;
 using UnityEngine;
@@ -70,6 +71,16 @@ public abstract class World : IDisposable
         }
     }
 
+    protected static void Menu() { Page.Root = new Page("Root"); Step(); }
+    protected static PuppetMaster Ready() { var pm = Scene(); Menu(); return pm; }
+    /// <summary>
+    /// A user's picks on the mod's page.
+    /// </summary>
+    protected static void Set(string name, bool value) => ModPage.Find<ValueElement<bool>>(name).Choose(value);
+    protected static void Do(string name) => ModPage.Find<FunctionElement>(name).Choose();
+    protected string Status() { Do("Show status"); return LastNotification + Log; }
+    protected static void Hit(PuppetMaster pm, int muscle, float damage, Vector3 direction = default)
+        => Nav(pm).health.TakeDamage(muscle, new Attack { damage = damage, direction = direction });
     protected static Page ModPage => Page.Root.Find<Page>("NPC Physics Overhaul");
     protected static BehaviourBaseNav Nav(PuppetMaster pm) => (BehaviourBaseNav)pm.behaviours[0];
     protected static Rigidbody Body(PuppetMaster pm, int muscle) { pm.muscles[muscle].marrowBody.TryGetRigidbody(out var body); return body; }
