@@ -43,8 +43,7 @@ public class ArmJobTests : World
         rock.transform.position = new Vector3(0, 1.35f, 1);
         rock.AddComponent<Rigidbody>().velocity = new Vector3(0, 0, -5);
         Step();
-        Do("Show status");
-        Assert.Contains("shock=0.40", Log);
+        Assert.Contains("shock=0.40", Status());
         var left = Body(pm, LeftHand).velocity; var right = Body(pm, RightHand).velocity;
         // The guard is up by the face, a little forward; the wall is ahead at chest height.
         Assert.True(left.y > 2 * left.z && left.z > 0, $"left hand to the guard: {left}");
@@ -72,9 +71,8 @@ public class RecoveryJobTests : World
         Body(pm, Head).transform.position = new Vector3(0, 0.1f, 0.7f);
         Body(pm, Hips).velocity = Vector3.zero;
         Step(1);
-        Do("Show status");
         Assert.Equal(getUp ? GetUp : Fall, nav.locoState);
-        Assert.Contains(getUp ? "get-ups requested=1" : "get-ups requested=0; recovery=Recovery disabled", Log);
+        Assert.Contains(getUp ? "get-ups requested=1" : "get-ups requested=0; recovery=Recovery disabled", Status());
     }
 }
 
@@ -90,8 +88,7 @@ public class GrabJobTests : World
         Step(0.1f);
         Nav(pm).SwitchLocoState(GetUp, 0.5f, true);
         Assert.Equal(Walk, Nav(pm).locoState);
-        Do("Show status");
-        Assert.Contains(react ? "Grab response" : "Player is holding this NPC", Log);
+        Assert.Contains(react ? "Grab response" : "Player is holding this NPC", Status());
         var arm = Joint(pm, LeftArm).slerpDrive;
         if (react) Assert.True(arm.positionSpring < 50, $"arm loosened: {arm.positionSpring}");
         else Assert.Equal((100f, 5f, 100f), (arm.positionSpring, arm.positionDamper, arm.maximumForce));

@@ -78,7 +78,10 @@ public abstract class World : IDisposable
     /// </summary>
     protected static void Set(string name, bool value) => ModPage.Find<ValueElement<bool>>(name).Choose(value);
     protected static void Do(string name) => ModPage.Find<FunctionElement>(name).Choose();
-    protected string Status() { Do("Show status"); return LastNotification + Log; }
+    /// <summary>
+    /// What choosing "Show status" logged: the notified counts, then a line per tracked NPC.
+    /// </summary>
+    protected string Status() { var from = Log.Length; Do("Show status"); return Log[from..]; }
     protected static void Hit(PuppetMaster pm, int muscle, float damage, Vector3 direction = default)
         => Nav(pm).health.TakeDamage(muscle, new Attack { damage = damage, direction = direction });
     protected static Page ModPage => Page.Root.Find<Page>("NPC Physics Overhaul");
