@@ -49,6 +49,23 @@ public class ArmJobTests : World
         Assert.True(left.y > 2 * left.z && left.z > 0, $"left hand to the guard: {left}");
         Assert.True(walls ? right.z > right.y && right.y > 0 : right.y > 2 * right.z && right.z > 0, $"right hand: {right}");
     }
+
+    [Fact]
+    public void AFallingNpcReachesBothHandsAlongItsFall()
+    {
+        var pm = Ready();
+        // The whole rig 3 m up, sinking and drifting to its right.
+        var fall = new Vector3(1, -3, 0);
+        for (int m = Hips; m <= RightFoot; m++) { var b = Body(pm, m); b.transform.position += new Vector3(0, 3, 0); b.velocity = fall; }
+        Step(0.3f);
+        Assert.Contains("shock=0.55", Status());
+        // Along the fall at chest height, not up to the guard in front of the face.
+        foreach (var hand in new[] { LeftHand, RightHand })
+        {
+            var reach = Body(pm, hand).velocity - fall;
+            Assert.True(reach.x > 0 && reach.z < 0, $"hand {hand}: {reach}");
+        }
+    }
 }
 
 public class RecoveryJobTests : World
