@@ -196,7 +196,7 @@ internal static class NpcRegistry
 
     internal static void ShowStatus()
     {
-        Notify($"Build=2026-10-15; Enabled={Settings.Enabled}; player={HasPlayer}; found={discovered}; tracked={Count}; hits={acceptedHits}/{receivedHits}; physics ticks={fixedTicks}.");
+        Notify($"Build={MainMod.Build}; Enabled={Settings.Enabled}; player={HasPlayer}; found={discovered}; tracked={Count}; hits={acceptedHits}/{receivedHits}; physics ticks={fixedTicks}.");
         foreach (var c in controllers.Values) MainMod.Log($"{c.Description}: {c.Status}; {c.MotorStatus}; {c.JointStatus}");
     }
     internal static void Notify(string message)

@@ -195,7 +195,7 @@ internal static class Settings
             {
                 Mod = "NPC Physics Overhaul",
                 Version = "1.1.0",
-                Build = "2026-10-15",
+                Build = MainMod.Build,
                 Enabled,
                 Balance = Balance * 100,
                 WeightPercent,
