@@ -209,8 +209,8 @@ internal sealed class NpcController
     {
         get
         {
-            var chestMuscle = chest.Muscle.marrowJoint;
-            if (chestMuscle == null || !chestMuscle.TryGetConfigurableJoint(out var joint) || joint == null) return "torso joint unavailable";
+            var chestJoint = chest.Muscle.marrowJoint;
+            if (chestJoint == null || !chestJoint.TryGetConfigurableJoint(out var joint) || joint == null) return "torso joint unavailable";
             var d = joint.slerpDrive;
             var text = $"torso drive mode={joint.rotationDriveMode}; actual slerp spring={d.positionSpring:F1}; damping={d.positionDamper:F1}; force={d.maximumForce:F1}";
             if (joint.rotationDriveMode != RotationDriveMode.Slerp)
