@@ -468,8 +468,7 @@ internal sealed class NpcController
             // The test hit pushes away from the player in the horizontal plane, at the chest, with
             // recoil.
             var away = Vector3.ProjectOnPlane(Position - NpcRegistry.PlayerPosition, Vector3.up);
-            var direction = away.normalized;
-            Hit(chest.Index, ReactionModel.DamageSeverity(3.5f), direction, true);
+            Hit(chest.Index, ReactionModel.DamageSeverity(3.5f), away.normalized, true);
         }
 
         float dt = Time.fixedDeltaTime;
@@ -480,15 +479,14 @@ internal sealed class NpcController
         // Up is taken against gravity, so custom gravity directions still work, with world up used
         // when gravity is near zero.
         Vector3 up = Physics.gravity.sqrMagnitude > 0.1f ? -Physics.gravity.normalized : Vector3.up;
-        var localUp = up;
         var axis = head.Body.worldCenterOfMass - hips.Body.worldCenterOfMass;
         // Head and hips closer than 0.1 m give no usable torso axis.
         if (!Finite(axis) || axis.sqrMagnitude < 0.01f) { Restore(); return; }
         // Alignment is 1 when standing upright and falls toward 0 when lying flat.
-        float alignment = Vector3.Dot(axis.normalized, localUp);
+        float alignment = Vector3.Dot(axis.normalized, up);
         // Ground probing runs at most every 0.065 s, so grounded and support can be up to one
         // interval old.
-        if (Time.time >= nextGroundCheck) { nextGroundCheck = Time.time + 0.065f; ProbeSupport(localUp); }
+        if (Time.time >= nextGroundCheck) { nextGroundCheck = Time.time + 0.065f; ProbeSupport(up); }
         if (grounded)
         {
             airborneSeconds = 0f; fallTriggered = false;
@@ -498,12 +496,12 @@ internal sealed class NpcController
             airborneSeconds += dt;
             // A fall reaction needs more than 0.18 s airborne and sinking faster than 1.8 m/s, so
             // small hops do not trigger it.
-            if (!fallTriggered && airborneSeconds > 0.18f && Vector3.Dot(hips.Body.velocity, localUp) < -1.8f)
+            if (!fallTriggered && airborneSeconds > 0.18f && Vector3.Dot(hips.Body.velocity, up) < -1.8f)
             {
                 reaction.Hit(Mathf.Clamp01(0.55f * Settings.Reaction));
                 fallTriggered = true;
             }
-            else if (fallTriggered && reaction.TimeSinceHit > 0.4f && Vector3.Dot(hips.Body.velocity, localUp) < -1.8f)
+            else if (fallTriggered && reaction.TimeSinceHit > 0.4f && Vector3.Dot(hips.Body.velocity, up) < -1.8f)
                 reaction.Hit(0.3f * Settings.Reaction);
         }
 
@@ -523,11 +521,11 @@ internal sealed class NpcController
         if (!Finite(com) || !Finite(velocity)) { Restore(); return; }
 
         var relativeVelocity = velocity - supportVelocity;
-        var horizontalVelocity = Vector3.ProjectOnPlane(velocity - supportVelocity, localUp);
+        var horizontalVelocity = Vector3.ProjectOnPlane(relativeVelocity, up);
         float horizontalSpeed = horizontalVelocity.magnitude;
         // The support error uses the centre of mass predicted 0.12 s ahead, so a body moving away
         // from its feet counts as unstable before it leaves the support.
-        float error = SupportError(com + Vector3.ProjectOnPlane(velocity - supportVelocity, localUp) * 0.12f, localUp);
+        float error = SupportError(com + horizontalVelocity * 0.12f, up);
         var stability = StabilityModel.Evaluate(grounded, alignment, error, horizontalSpeed, supportFriction);
         bool walking = behaviour.locoState == BehaviourBaseNav.LocoState.Walk ||
             behaviour.locoState == BehaviourBaseNav.LocoState.Run;
@@ -601,7 +599,7 @@ internal sealed class NpcController
         }
 
         // Recoil is applied after influences are set, and never while held.
-        if (!held) ApplyHitRecoil(localUp);
+        if (!held) ApplyHitRecoil(up);
 
         // With authority 1, shock 0.2 and risk 0.3: 1 × (1 − 0.13) × max(0.8, 0.3) ≈ 0.70, and a
         // grab multiplies it by 0.35 more.
@@ -614,15 +612,15 @@ internal sealed class NpcController
         {
             // Balance and steps run only while walking or held; a step in progress is cancelled
             // whenever they stop.
-            ApplyBalance(localUp, axis.normalized, com, relativeVelocity);
-            if (Settings.Steps && Settings.Stumbling && !held) ApplyStep(localUp, com, relativeVelocity);
+            ApplyBalance(up, axis.normalized, com, relativeVelocity);
+            if (Settings.Steps && Settings.Stumbling && !held) ApplyStep(up, com, relativeVelocity);
             else activeStep = -1;
         }
         else activeStep = -1;
         // Recovery hands and bracing are alternatives, so both never pull the same hands in one
         // step.
-        if (recovering && !held) ApplyRecoveryHands(localUp);
-        else ApplyBrace(localUp, relativeVelocity);
+        if (recovering && !held) ApplyRecoveryHands(up);
+        else ApplyBrace(up, relativeVelocity);
         // The stepping leg is loosened last, so it overrides the influence set earlier in this
         // tick.
         if (activeStep >= 0 && activeStep < feet.Length) LoosenStepLeg(feet[activeStep]);
