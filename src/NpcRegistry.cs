@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using BoneLib;
 using BoneLib.Notifications;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppSLZ.Marrow.PuppetMasta;
-using MelonLoader;
 using UnityEngine;
 
 namespace NpcPhysics;
